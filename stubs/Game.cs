@@ -146,7 +146,6 @@ public static class GameUi
         Text("Name", toggle, "Hide HUD", 24f);
         var frame = Add<Image>("Button", toggle, 100f, 40f);
         var knob = Add<Image>("Knob", frame.transform, 40f, 40f);
-        knob.rectTransform.anchoredPosition = new Vector2(-28f, 0f);
         Add<Image>("Icon", frame.transform, 24f, 24f).sprite = Global.Instance.CrossIcon;
         toggle.gameObject.AddComponent<ColorButton>().mainGraphic = knob;
         toggle.gameObject.AddComponent<ToggleOption>();
