@@ -89,12 +89,10 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description;
-            AcceptableValues = acceptableValues;
             Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
     }
 
@@ -173,8 +171,6 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers { get; }
-
-        public override string ToString() => string.Join(" + ", Modifiers.Select(m => m.ToString()).Append(MainKey.ToString()));
     }
 }
 

@@ -111,7 +111,7 @@ public sealed class PlayerInput : MonoBehaviour
 
 public static class GameUi
 {
-    public const float TabStep = 70f;
+    const float TabStep = 70f;
 
     // The Options menu, inactive as the game keeps it until it first opens; Awake runs then.
     public static PlayerOptions BuildOptions()

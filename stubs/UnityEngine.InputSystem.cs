@@ -66,7 +66,6 @@ namespace UnityEngine.InputSystem
         public string path { get; set; }
         public string overridePath { get; set; }
         public bool isComposite { get; set; }
-        public bool isPartOfComposite { get; set; }
 
         // The player's override when there is one, else the path.
         public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
@@ -138,7 +137,7 @@ namespace UnityEngine.InputSystem
 
             public CompositeSyntax With(string name, string path)
             {
-                _action._bindings.Add(new InputBinding { name = name, path = path, isPartOfComposite = true });
+                _action._bindings.Add(new InputBinding { name = name, path = path });
                 return this;
             }
         }

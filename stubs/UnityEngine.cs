@@ -156,8 +156,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
             : this(name, components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform())
         {
@@ -258,11 +256,8 @@ namespace UnityEngine
         internal virtual void Release() { destroyed = true; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Transform : Component
@@ -315,7 +310,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; }
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
         // The size is sizeDelta plus the part of the parent's size between the anchors.
         public Rect rect
@@ -323,7 +317,7 @@ namespace UnityEngine
             get
             {
                 var size = sizeDelta + Stretch();
-                return new Rect(-size.x * pivot.x, -size.y * pivot.y, size.x, size.y);
+                return new Rect(size.x, size.y);
             }
         }
 
@@ -396,7 +390,7 @@ namespace UnityEngine
     public sealed class WaitForSecondsRealtime
     {
         public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public float waitTime { get; set; }
+        public float waitTime { get; }
     }
 
     // The host's part of the engine: one call runs a frame.
@@ -462,18 +456,15 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Rect
     {
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float x { get; set; }
-        public float y { get; set; }
-        public float width { get; set; }
-        public float height { get; set; }
+        public Rect(float width, float height) { this.width = width; this.height = height; }
+        public float width { get; }
+        public float height { get; }
     }
 
     public struct Color
