@@ -116,12 +116,13 @@ namespace UnityEngine
         // UnityEvent is copied with its persistent listeners; runtime listeners are not copied.
         public static void Remap(Component clone, Dictionary<Object, Object> map)
         {
+            // The hierarchy's own links were made by CloneTree.
             for (var type = clone.GetType(); type != typeof(Component); type = type.BaseType)
             {
+                if (type == typeof(Transform))
+                    continue;
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (type == typeof(Transform))
-                        continue;
                     var value = field.GetValue(clone);
                     if (value is Object o)
                         field.SetValue(clone, Lookup(o, map));
