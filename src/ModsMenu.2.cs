@@ -13,6 +13,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using Logger = BepInEx.Logging.Logger;
 
 namespace MycopunkShared
 {
@@ -306,6 +307,7 @@ namespace MycopunkShared
             // Directly below the Graphics button; the tabs at or below that
             // spot move down one step.
             tabRt.anchoredPosition = templateRt.anchoredPosition + new Vector2(0f, -Step);
+            var moved = new List<RectTransform>();
             foreach (var tab_Comp in tabs)
             {
                 if (tab_Comp == null || tab_Comp == template)
@@ -314,7 +316,10 @@ namespace MycopunkShared
                 // Half a unit of slack absorbs float error in the tab positions; the Graphics
                 // template itself is skipped and stays where it is.
                 if (rt != null && rt.anchoredPosition.y <= tabRt.anchoredPosition.y + 0.5f)
+                {
                     rt.anchoredPosition += new Vector2(0f, -Step);
+                    moved.Add(rt);
+                }
             }
 
             // The label is set here, not from the game's text blocks.
@@ -342,6 +347,9 @@ namespace MycopunkShared
             var items = page.transform.Find("Items");
             if (items == null)
             {
+                // The moved tabs go back up, so the tab bar keeps no gap.
+                foreach (var rt in moved)
+                    rt.anchoredPosition += new Vector2(0f, Step);
                 UnityEngine.Object.DestroyImmediate(page);
                 UnityEngine.Object.DestroyImmediate(tab);
                 _log.LogWarning("Debug/Items not found; no MODS tab.");

@@ -191,6 +191,7 @@ namespace MycopunkShared
             go.name = TabName;
             var rect = (RectTransform)go.transform;
             rect.anchoredPosition = top.anchoredPosition + new Vector2(0f, -Step);
+            var moved = new List<RectTransform>();
             foreach (var other in buttonList)
             {
                 if (other == null || other == graphics) continue;
@@ -199,7 +200,10 @@ namespace MycopunkShared
                 // tolerance) move one Step. With Graphics at y 0, the new button sits at -70, a
                 // button at -70 moves to -140 and one at -140 moves to -210.
                 if (r != null && r.anchoredPosition.y <= rect.anchoredPosition.y + 0.5f)
+                {
                     r.anchoredPosition += new Vector2(0f, -Step);
+                    moved.Add(r);
+                }
             }
 
             // The copied label would take its text from the translations; it is set directly instead.
@@ -220,7 +224,9 @@ namespace MycopunkShared
             var items = panel.transform.Find("Items");
             if (items == null)
             {
-                // Both copies are removed so no button is left pointing at a missing section.
+                // Both copies are removed and the moved buttons go back up, so no button is left
+                // pointing at a missing section and the tab bar keeps no gap.
+                foreach (var r in moved) r.anchoredPosition += new Vector2(0f, Step);
                 UnityEngine.Object.DestroyImmediate(panel);
                 UnityEngine.Object.DestroyImmediate(go);
                 _log.LogWarning("Debug/Items not found; no MODS tab.");
