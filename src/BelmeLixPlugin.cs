@@ -14,14 +14,14 @@ namespace MycopunkShared
     /// to call ReportConflicts produces the only report.
     /// </summary>
     [MycoMod(null, ModFlags.IsClientSide)]
-    [BepInPlugin("renbelia.mycopunk.belmelix", "BelmeLix", "1.1.0")]
+    [BepInPlugin(BelmeLix.Guid, BelmeLix.Name, "1.1.0")]
     public class BelmeLixPlugin : BaseUnityPlugin
     {
         Harmony _harmony;
 
         void Awake()
         {
-            _harmony = new Harmony("renbelia.mycopunk.belmelix");
+            _harmony = new Harmony(BelmeLix.Guid);
             ModsMenu.Install(_harmony, this);
             // Only the first plugin in the process to get here reports, so each conflict is warned
             // about once however many mods carry this library.
