@@ -3,9 +3,13 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace MycopunkShared
 {
@@ -99,12 +103,12 @@ namespace MycopunkShared
             catch { }
         }
 
-        static System.Collections.Generic.List<string> Registry()
+        static List<string> Registry()
         {
             var domain = AppDomain.CurrentDomain;
-            if (!(domain.GetData(RegistryKey) is System.Collections.Generic.List<string> list))
+            if (!(domain.GetData(RegistryKey) is List<string> list))
             {
-                list = new System.Collections.Generic.List<string>();
+                list = new List<string>();
                 domain.SetData(RegistryKey, list);
             }
             return list;
@@ -128,20 +132,20 @@ namespace MycopunkShared
                 // An exception is logged as a warning instead of ending the coroutine silently.
                 Report(log, PlayerInput._controls);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 log.LogWarning("Hotkey check failed: " + e);
             }
         }
 
-        static void Report(BepInEx.Logging.ManualLogSource log, Pigeon.Movement.PlayerControls controls)
+        static void Report(ManualLogSource log, Pigeon.Movement.PlayerControls controls)
         {
             var mods = new List<Binding>();
             foreach (var line in Registry())
             {
                 var f = line.Split('\t');
                 // Lines with fewer than five fields or an unknown key name are skipped.
-                if (f.Length >= 5 && System.Enum.TryParse(f[2], out Key k))
+                if (f.Length >= 5 && Enum.TryParse(f[2], out Key k))
                 {
                     mods.Add(new Binding
                     {
@@ -214,9 +218,9 @@ namespace MycopunkShared
 
         static void AddConfigEntries(List<Binding> into)
         {
-            foreach (var owner in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
+            foreach (var owner in Chainloader.PluginInfos.Values)
             {
-                BepInEx.Configuration.ConfigFile config;
+                ConfigFile config;
                 try
                 {
                     // A plugin whose instance or config cannot be read is skipped.
@@ -240,16 +244,13 @@ namespace MycopunkShared
                         key = k;
                     else if (value is KeyCode code)
                         key = FromKeyCode(code);
-                    else if (value is BepInEx.Configuration.KeyboardShortcut shortcut)
+                    else if (value is KeyboardShortcut shortcut)
                     {
                         key = FromKeyCode(shortcut.MainKey);
                         // Unmappable modifiers are dropped and the rest sorted ordinally, so the
                         // order they are written in never matters.
-                        modifiers = string.Join("+", System.Linq.Enumerable.OrderBy(
-                            System.Linq.Enumerable.Where(
-                                System.Linq.Enumerable.Select(shortcut.Modifiers, FromKeyCode),
-                                m => m != Key.None),
-                            m => m.ToString(), System.StringComparer.Ordinal));
+                        modifiers = string.Join("+", shortcut.Modifiers.Select(FromKeyCode)
+                            .Where(m => m != Key.None).OrderBy(m => m.ToString(), StringComparer.Ordinal));
                     }
                     if (key == Key.None)
                         continue;
@@ -299,11 +300,11 @@ namespace MycopunkShared
                         // effectivePath includes the player's overrides. Only a composite's header
                         // is skipped; its parts carry their own keyboard paths and are checked as
                         // plain bindings.
-                        if (binding.isComposite || string.IsNullOrEmpty(path) || !path.StartsWith("<Keyboard>", System.StringComparison.OrdinalIgnoreCase))
+                        if (binding.isComposite || string.IsNullOrEmpty(path) || !path.StartsWith("<Keyboard>", StringComparison.OrdinalIgnoreCase))
                             continue;
                         // Resolving the path on the actual keyboard turns it into a Key. Paths
                         // that resolve to no key control are skipped.
-                        var control = InputControlPath.TryFindControl(keyboard, path) as UnityEngine.InputSystem.Controls.KeyControl;
+                        var control = InputControlPath.TryFindControl(keyboard, path) as KeyControl;
                         if (control == null)
                             continue;
                         var owner = "game " + map.name + "/" + action.name;
@@ -343,7 +344,7 @@ namespace MycopunkShared
                 case KeyCode.KeypadDivide: return Key.NumpadDivide;
                 case KeyCode.KeypadPeriod: return Key.NumpadPeriod;
                 default:
-                    return System.Enum.TryParse(name, true, out Key result) ? result : Key.None;
+                    return Enum.TryParse(name, true, out Key result) ? result : Key.None;
             }
         }
     }
