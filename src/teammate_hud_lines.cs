@@ -126,8 +126,7 @@ namespace MycopunkShared
             for (int i = 0; i < parent.childCount; i++)
             {
                 Transform child = parent.GetChild(i);
-                // The literal must match TeammateHudLines.MarkerPrefix.
-                if (child.name.StartsWith("MycoHudLines|", StringComparison.Ordinal))
+                if (child.name.StartsWith(TeammateHudLines.MarkerPrefix, StringComparison.Ordinal))
                 {
                     return child;
                 }
@@ -155,8 +154,7 @@ namespace MycopunkShared
         {
             // Cloning the name inherits its font, color and anchors; the settings below undo what
             // would make a line size, wrap or take clicks like the name.
-            TextMeshProUGUI line = UnityEngine.Object.Instantiate(
-                this.name, this.name.transform.parent, false).GetComponent<TextMeshProUGUI>();
+            TextMeshProUGUI line = UnityEngine.Object.Instantiate(this.name, this.name.transform.parent, false);
             line.name = lineName;
             line.text = "";
             line.raycastTarget = false;
@@ -171,11 +169,10 @@ namespace MycopunkShared
 
         public void DestroyLine(IHudLine line)
         {
-            var component = (Line)line;
-            Component target = component.Text;
+            var text = ((Line)line).Text;
             // Deactivated at once so it vanishes this frame even though Destroy is deferred.
-            target.gameObject.SetActive(false);
-            UnityEngine.Object.Destroy(target.gameObject);
+            text.gameObject.SetActive(false);
+            UnityEngine.Object.Destroy(text.gameObject);
         }
 
         public void MoveLower(float dy)
@@ -186,8 +183,7 @@ namespace MycopunkShared
             }
 
             var moved = new List<RectTransform>();
-            FieldInfo[] names = new[] { ClassField, TitleField, LoadingField };
-            foreach (FieldInfo field in names)
+            foreach (FieldInfo field in new[] { ClassField, TitleField, LoadingField })
             {
                 // Only the class text, title and loading bar are moved, and only those whose
                 // fields exist and hold a live graphic.
@@ -215,10 +211,9 @@ namespace MycopunkShared
 
         public void PlaceLine(IHudLine line, float below)
         {
-            var component = (Line)line;
             // Lines are placed relative to the name's own position, so line n sits n line heights
             // below it.
-            component.Text.rectTransform.anchoredPosition = this.name.rectTransform.anchoredPosition + new Vector2(0f, -below);
+            ((Line)line).Text.rectTransform.anchoredPosition = this.name.rectTransform.anchoredPosition + new Vector2(0f, -below);
         }
 
         private sealed class Line : IHudLine
