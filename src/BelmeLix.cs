@@ -1,6 +1,3 @@
-using BepInEx;
-using HarmonyLib;
-
 namespace MycopunkShared
 {
     public static class BelmeLix

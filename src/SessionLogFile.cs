@@ -35,7 +35,7 @@ namespace MycopunkShared
                 Listener listener = new Listener(log, path);
                 // Registered globally, so the listener receives every source's events and filters
                 // them itself.
-                global::BepInEx.Logging.Logger.Listeners.Add(listener);
+                Logger.Listeners.Add(listener);
                 return new SessionLogFile(listener, path);
             }
             catch (Exception exception)
@@ -53,7 +53,7 @@ namespace MycopunkShared
                 return;
             }
             // Unregister before disposing so no event reaches a closed writer.
-            global::BepInEx.Logging.Logger.Listeners.Remove(_listener);
+            Logger.Listeners.Remove(_listener);
             _listener.Dispose();
             _listener = null;
         }
