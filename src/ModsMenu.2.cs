@@ -308,11 +308,11 @@ namespace MycopunkShared
             // spot move down one step.
             tabRt.anchoredPosition = templateRt.anchoredPosition + new Vector2(0f, -Step);
             var moved = new List<RectTransform>();
-            foreach (var tab_Comp in tabs)
+            foreach (var other in tabs)
             {
-                if (tab_Comp == null || tab_Comp == template)
+                if (other == null || other == template)
                     continue;
-                var rt = tab_Comp.transform as RectTransform;
+                var rt = other.transform as RectTransform;
                 // Half a unit of slack absorbs float error in the tab positions; the Graphics
                 // template itself is skipped and stays where it is.
                 if (rt != null && rt.anchoredPosition.y <= tabRt.anchoredPosition.y + 0.5f)
