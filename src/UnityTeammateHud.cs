@@ -117,7 +117,7 @@ namespace MycopunkShared
                 Transform child = root.GetChild(i);
                 // Ordinal prefix match. The "(removed)" name lacks the '|' separator, so a marker
                 // already queued for destruction no longer matches.
-                if (child.name.StartsWith("MycoHudLines|", System.StringComparison.Ordinal)) return child;
+                if (child.name.StartsWith(TeammateHudLines.MarkerPrefix, System.StringComparison.Ordinal)) return child;
             }
             return null;
         }
@@ -160,9 +160,9 @@ namespace MycopunkShared
         {
             // Deactivate it first: Destroy only takes effect at end of frame, and until then
             // the line would still render.
-            Component c = (Component)((Line)line).Text;
-            c.gameObject.SetActive(false);
-            GameObject.Destroy(c.gameObject);
+            TextMeshProUGUI text = ((Line)line).Text;
+            text.gameObject.SetActive(false);
+            GameObject.Destroy(text.gameObject);
         }
 
         // Only the block below the name (class, title, loading bar) moves, via direct
